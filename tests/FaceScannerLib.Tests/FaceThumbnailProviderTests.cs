@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Elnolin.Plugin.FaceScannerLib;
+using Elnolin.Sdk.Helper;
+using Xunit;
+
+namespace FaceScannerLib.Tests
+{
+    public class FaceThumbnailProviderTests
+    {
+        private static readonly string ThumbnailPath = Path.Combine(TestLibrary.Folder, "face.thumb");
+        private static readonly string ThumbnailIndexPath = ThumbnailPath + "cat";
+
+        private static FaceThumbnailProvider Store
+        {
+            get { return FaceThumbnailProvider.Instance; }
+        }
+
+        [Fact]
+        public void FacesReadBackAfterAddDeleteReuseAndGrowth()
+        {
+            var name = NewName();
+            Assert.True(Store.AddFaceStream(name, Bytes(100, 1), Bytes(64, 2)));
+            Assert.Equal(Bytes(100, 1).ToArray(), Thumbnail(name));
+            Assert.Equal(Bytes(64, 2).ToArray(), Store.GetFir(name));
+
+            Store.DeleteFaceStream(name);
+            Assert.Null(Store.GetThumbnailStream(name));
+            Assert.Null(Store.GetFir(name));
+
+            // A freed slot is reused, so the data file does not grow.
+            var length = new FileInfo(ThumbnailPath).Length;
+            var other = NewName();
+            Assert.True(Store.AddFaceStream(other, Bytes(100, 3), null));
+            Assert.Equal(length, new FileInfo(ThumbnailPath).Length);
+            Assert.Equal(Bytes(100, 3).ToArray(), Thumbnail(other));
+
+            Assert.True(Store.AddFaceStream(other, Bytes(300, 4), null));
+            Assert.Equal(Bytes(300, 4).ToArray(), Thumbnail(other));
+            Assert.True(Store.AddFaceStream(other, Bytes(20, 5), null));
+            Assert.Equal(Bytes(20, 5).ToArray(), Thumbnail(other));
+        }
+
+        [Fact]
+        public void DeletedAndLostNamesAreFoundAgainstTheGivenNames()
+        {
+            var both = NewName();
+            var thumbnailOnly = NewName();
+            var missing = NewName();
+            Store.AddFaceStream(both, Bytes(10, 1), Bytes(10, 1));
+            Store.AddFaceStream(thumbnailOnly, Bytes(10, 1), null);
+
+            var deleted = Store.GetDeletedFaceNames(new[] { both }).ToList();
+            Assert.Contains(thumbnailOnly, deleted);
+            Assert.DoesNotContain(both, deleted);
+
+            // Templates are only looked for where the name is paired with false.
+            var lost = Store.GetLostFaceNames(new[] { Pair(both, false), Pair(thumbnailOnly, true), Pair(missing, true) });
+            Assert.Equal(new[] { missing }, lost);
+            Assert.Equal(new[] { thumbnailOnly }, Store.GetLostFaceNames(new[] { Pair(thumbnailOnly, false) }));
+        }
+
+        [Fact]
+        public void DeferFlushHoldsWritesBackUntilDisposed()
+        {
+            Store.GetThumbnailStream(NewName());
+            var length = new FileInfo(ThumbnailPath).Length;
+            var indexLength = new FileInfo(ThumbnailIndexPath).Length;
+            using (Store.DeferFlush())
+            {
+                Store.AddFaceStream(NewName(), Bytes(2000, 6), null);
+                Assert.Equal(length, new FileInfo(ThumbnailPath).Length);
+                Assert.Equal(indexLength, new FileInfo(ThumbnailIndexPath).Length);
+            }
+
+            Assert.Equal(length + 2000, new FileInfo(ThumbnailPath).Length);
+            Assert.Equal(indexLength + 84, new FileInfo(ThumbnailIndexPath).Length);
+        }
+
+        [Fact]
+        public void UpdateThumbnailCatalogRereadsTheIndexOnceChanged()
+        {
+            Store.AddFaceStream(NewName(), Bytes(10, 7), null);
+
+            // Another view of the store adds a record pointing at the first data byte.
+            var other = NewName();
+            var record = Encoding.Unicode.GetBytes(other).Concat(BitConverter.GetBytes(0L)).Concat(BitConverter.GetBytes(1))
+                .Concat(BitConverter.GetBytes(1)).Concat(BitConverter.GetBytes(0)).ToArray();
+            using (var index = new FileStream(ThumbnailIndexPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+            {
+                index.Write(record, 0, record.Length);
+            }
+
+            DataSharedHelper.Instance.OnThumbnailChanged(false);
+            Store.UpdateThumbnailCatalog();
+            Assert.Null(Store.GetThumbnailStream(other));
+
+            DataSharedHelper.Instance.OnThumbnailChanged(true);
+            Store.UpdateThumbnailCatalog();
+            Assert.Single(Thumbnail(other));
+            Assert.False(DataSharedHelper.Instance.IsThumbnailChanged);
+        }
+
+        private static string NewName()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        private static MemoryStream Bytes(int count, byte value)
+        {
+            return new MemoryStream(Enumerable.Repeat(value, count).ToArray());
+        }
+
+        private static KeyValuePair<string, bool> Pair(string name, bool value)
+        {
+            return new KeyValuePair<string, bool>(name, value);
+        }
+
+        private static byte[] Thumbnail(string name)
+        {
+            using (var stream = (MemoryStream)Store.GetThumbnailStream(name))
+            {
+                return stream.ToArray();
+            }
+        }
+    }
+}
