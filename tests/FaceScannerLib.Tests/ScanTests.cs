@@ -114,6 +114,7 @@ namespace FaceScannerLib.Tests
             }
             finally
             {
+                TaskScheduler.Instance.Resume();
                 CommonSettings.Instance.IsMulticoreSupport = true;
             }
         }
