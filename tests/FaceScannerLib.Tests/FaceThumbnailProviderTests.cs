@@ -102,6 +102,17 @@ namespace FaceScannerLib.Tests
             Store.UpdateThumbnailCatalog();
             Assert.Single(Thumbnail(other));
             Assert.False(DataSharedHelper.Instance.IsThumbnailChanged);
+
+            // A shorter name still takes a whole 84-byte record, so it and the next record read back.
+            var shortName = NewName().Substring(0, 10);
+            var next = NewName();
+            Assert.True(Store.AddFaceStream(shortName, Bytes(3, 8), null));
+            Assert.True(Store.AddFaceStream(next, Bytes(4, 9), null));
+            Assert.False(Store.AddFaceStream(NewName() + "x", Bytes(5, 1), null));
+            DataSharedHelper.Instance.OnThumbnailChanged(true);
+            Store.UpdateThumbnailCatalog();
+            Assert.Equal(Bytes(3, 8).ToArray(), Thumbnail(shortName));
+            Assert.Equal(Bytes(4, 9).ToArray(), Thumbnail(next));
         }
 
         private static string NewName()
