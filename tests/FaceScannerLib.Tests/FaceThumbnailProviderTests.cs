@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Elnolin.Plugin.FaceScannerLib;
 using Elnolin.Sdk.Helper;
 using Xunit;
@@ -42,6 +43,17 @@ namespace FaceScannerLib.Tests
             Assert.Equal(Bytes(300, 4).ToArray(), Thumbnail(other));
             Assert.True(Store.AddFaceStream(other, Bytes(20, 5), null));
             Assert.Equal(Bytes(20, 5).ToArray(), Thumbnail(other));
+
+            // Two readers at once each get their own face's bytes.
+            Assert.True(Store.AddFaceStream(name, Bytes(100, 1), null));
+            var expected = new[] { Bytes(100, 1).ToArray(), Bytes(20, 5).ToArray() };
+            Parallel.For(0, 2, reader =>
+            {
+                for (var read = 0; read < 20000; read++)
+                {
+                    Assert.Equal(expected[reader], Thumbnail(reader == 0 ? name : other));
+                }
+            });
         }
 
         [Fact]
