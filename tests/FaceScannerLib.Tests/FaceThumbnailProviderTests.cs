@@ -115,7 +115,8 @@ namespace FaceScannerLib.Tests
             Assert.Single(Thumbnail(other));
             Assert.False(DataSharedHelper.Instance.IsThumbnailChanged);
 
-            // A shorter name still takes a whole 84-byte record, so it and the next record read back.
+            // A shorter name still takes a whole 84-byte record, so it and the next record read back;
+            // a longer name is refused.
             var shortName = NewName().Substring(0, 10);
             var next = NewName();
             Assert.True(Store.AddFaceStream(shortName, Bytes(3, 8), null));
